@@ -14,6 +14,9 @@ namespace Lorraro.Watcher
         }
         public static string getPropertyFileLocation()
         {
+            string setting = System.Environment.GetEnvironmentVariable("WATCHER_PROPERTIES");
+            if (!CommonUtil.empty(setting))
+                return setting;
             OperatingSystem os = System.Environment.OSVersion;
             string propFile = @"C:\Program Files\LorraRo\DesktopIRIS\data\watcher\watcher.properties";
             if (os.Version.Major == 6)

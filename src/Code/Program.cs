@@ -96,6 +96,7 @@ namespace Lorraro.Watcher
             {
                 sw.Stop();
             }
+            backgroundService.Stop();
             shutdown = true;
         }
 

@@ -29,6 +29,7 @@ namespace Lorraro.Watcher
         protected override void OnStart(string[] args)
         {
              CommonUtil.info("DesktopIrisService starting");
+             _timer.Start();
               Program.MainProcess();
 
 
@@ -36,6 +37,7 @@ namespace Lorraro.Watcher
 
         protected override void OnStop()
         {
+            _timer.Stop();
             Program.Stop();
         }
         protected override void OnContinue()

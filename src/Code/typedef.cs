@@ -200,7 +200,7 @@ namespace Lorraro.Watcher
             {
               
                 // don't log myself.
-                if (FullConfiguration.Logging && e.FullPath.Contains("watcher\\log.txt"))
+                if (FullConfiguration.Logging && e.FullPath.Contains("watcher" + Path.DirectorySeparatorChar + "log.txt"))
                 {
                     return;
                 }

@@ -48,7 +48,7 @@ namespace Lorraro.Watcher
 		{
 			if (FullConfiguration.Logging)
 			{
-				writeToFile(@"C:\Program Files\LorraRo\DesktopIRIS\data\watcher\log.txt", output + "\n");
+				writeToFile(ConfigurationUtilities.getPropertyDirectoryLocation() + "log.txt", output + "\n");
 			}
 			Console.WriteLine(output);
 		}
@@ -56,7 +56,7 @@ namespace Lorraro.Watcher
 		{
 			if (FullConfiguration.Logging)
 			{
-				writeToFile(@"C:\Program Files\LorraRo\DesktopIRIS\data\watcher\log.txt", info);
+				writeToFile(ConfigurationUtilities.getPropertyDirectoryLocation() + "log.txt", info);
 				Console.WriteLine(info);
 				return;
 			}
@@ -82,7 +82,7 @@ namespace Lorraro.Watcher
 		{
 			if (FullConfiguration.Logging)
 			{
-				writeToFile(@"C:\Program Files\LorraRo\DesktopIRIS\data\watcher\log.txt", error);
+				writeToFile(ConfigurationUtilities.getPropertyDirectoryLocation() + "log.txt", error);
 				Console.WriteLine(error);
 				return;
 			}
@@ -181,9 +181,9 @@ namespace Lorraro.Watcher
 				return null;
 			}
 			directory = directory.Trim();
-			if (!directory.EndsWith("\\"))
+			if (!directory.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
-				directory += "\\";
+				directory += Path.DirectorySeparatorChar;
 			}
             directory = new DirectoryInfo(directory).FullName;
 
@@ -192,7 +192,7 @@ namespace Lorraro.Watcher
 			{
 				directory = char.ToUpper(directory[0]) + directory.Substring(1, directory.Length - 1);
 			}
-			while (directory.EndsWith("\\"))
+			while (directory.EndsWith(Path.DirectorySeparatorChar.ToString()))
 			{
 				directory = directory.Remove(directory.Length - 1);
 			}
@@ -201,9 +201,9 @@ namespace Lorraro.Watcher
 		internal static string appendFileToDirectory(string dir, string file)
 		{
             string d;
-            if (!dir.EndsWith("\\"))
+            if (!dir.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                d = dir + "\\";
+                d = dir + Path.DirectorySeparatorChar;
             }
             else
             {
