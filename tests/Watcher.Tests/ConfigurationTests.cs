@@ -29,7 +29,7 @@ namespace Lorraro.Watcher.Tests
         public void CreateConfiguration_ReadsEveryKeyOfThePropertiesFile()
         {
             FullConfiguration fc = Create("directories=ROOT/a, ROOT/b\nupdateDirectory=ROOT/updates/\n"
-                + "directoriesToAvoid=ROOT/a/skip/\nregexToAvoid=\\.tmp$,~$\npriorityExtensions=txt,Md\n"
+                + "directoriesToAvoid=ROOT/a/skip/\nregexToAvoid=\\.tmp$,~$,x=1\npriorityExtensions=txt,Md\n"
                 + "lowPriorityPause=300\nhighPriorityPause=100\nlogging=true\n");
 
             Assert.Equal(new[] { root + "/watcher/", root + "/a", root + "/b" }, fc.Configurations.Select(c => c.Directory.FullName));
@@ -38,7 +38,7 @@ namespace Lorraro.Watcher.Tests
             Assert.Equal(100, fc.HighPriority);
             Assert.Equal(new[] { "TXT", "MD" }, fc.PriorityExtensions);
             Assert.Equal(new[] { root + "/a/skip" }, fc.DirectoriesToAvoid);
-            Assert.Equal(new[] { "\\.tmp$", "~$" }, fc.RegexAvoid);
+            Assert.Equal(new[] { "\\.tmp$", "~$", "x=1" }, fc.RegexAvoid);
             Assert.True(FullConfiguration.Logging);
         }
 
@@ -61,6 +61,14 @@ namespace Lorraro.Watcher.Tests
             Assert.Equal("/a/b", CommonUtil.standardizeDirectoryName("/a/b"));
             Assert.Equal("/a/b/1", CommonUtil.appendFileToDirectory("/a/b", "1"));
             Assert.Equal("/a/b/1", CommonUtil.appendFileToDirectory("/a/b/", "1"));
+        }
+
+        [Fact]
+        public void DirectoryIsOrContains_MatchesOnlyWhatIsUnderTheDirectory()
+        {
+            Assert.True(CommonUtil.directoryIsOrContains("/a/b", "/a/b"));
+            Assert.False(CommonUtil.directoryIsOrContains("/a/b", "/x/a/b/c.txt"));
+            Assert.Equal("/a", CommonUtil.directoryIsOrContains(new[] { "/x", "/a", "/a/b" }, "/a/b/c.txt", false));
         }
     }
 }

@@ -74,8 +74,9 @@ namespace Lorraro.Watcher.Tests
             string regex = service.Create("docs/skip-me.txt");
             string avoided = service.Create("docs/avoid/avoided.txt");
             string kept = service.Create("docs/avoid/keep/kept.txt");
+            string beside = service.Create("docs/avoid.txt");
 
-            Assert.True(ServiceRun.WaitFor(() => service.Record(kept) != null, 5));
+            Assert.True(ServiceRun.WaitFor(() => service.Record(kept) != null && service.Record(beside) != null, 5));
             Thread.Sleep(1500);
             Assert.Null(service.Record(update));
             Assert.Null(service.Record(regex));

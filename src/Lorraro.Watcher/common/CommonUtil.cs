@@ -151,7 +151,7 @@ namespace Lorraro.Watcher
 				output("Line: " + line);
 				try
 				{
-					string[] keyValuePair = split(line, '=');
+					string[] keyValuePair = line.Split(new char[] { '=' }, 2);
 					properties.Add(keyValuePair[0], keyValuePair[1]);
 				}
 				catch (Exception e)
@@ -216,7 +216,7 @@ namespace Lorraro.Watcher
 
             contains = standardizeDirectoryName(contains);
             baseDir = standardizeDirectoryName(baseDir);
-			if (contains.Contains(baseDir))
+			if (contains == baseDir || contains.StartsWith(baseDir + Path.DirectorySeparatorChar, StringComparison.Ordinal))
 			{
 				return true;
 			}
@@ -246,6 +246,10 @@ namespace Lorraro.Watcher
                                 returnStr = baseDir;
 							}
 						}
+					}
+					else
+					{
+						return baseDir;
 					}
 				}
 			}
