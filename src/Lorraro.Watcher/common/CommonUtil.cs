@@ -122,9 +122,7 @@ namespace Lorraro.Watcher
 		}
 		public static string[] split(string str, char c)
 		{
-            char[] charsFromChar = new char[] { c };
-			char[] chars = charsFromChar;
-			return str.Split(chars);
+			return str.Split(new char[] { c });
 		}
 		public static System.Diagnostics.EventLog evt = new System.Diagnostics.EventLog("DesktopIrisService");
         public static Dictionary<string, string> getPropertiesFromFile(string fileName)
