@@ -12,7 +12,7 @@ namespace Lorraro.Watcher
 		/// <summary>
 		/// Returns true if file/directory is hidden, or is contained within a directory that is hidden.
 		/// </summary>
-		public static bool HiddenOrUnderNeithHiddenDirectories(string file)
+		public static bool HiddenOrUnderneathHiddenDirectories(string file)
 		{
 			if (File.Exists(file))
 			{
