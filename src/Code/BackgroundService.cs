@@ -79,11 +79,11 @@ namespace Lorraro.Watcher
 
                 int hash = hashCode(e.FullPath.ToCharArray(), e.FullPath.Length);
                 string writeFileName = CommonUtil.appendFileToDirectory(fullConfiguration.UpdateDirectory, "" + hash);
-                TextWriter debugFileWriter = new StreamWriter(writeFileName);
+                TextWriter updateFileWriter = new StreamWriter(writeFileName);
                 CommonUtil.output("Will write to file " + writeFileName);
 
-                debugFileWriter.Write(changeType);
-                debugFileWriter.Close();
+                updateFileWriter.Write(changeType);
+                updateFileWriter.Close();
 
             }
 
