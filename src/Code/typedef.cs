@@ -279,10 +279,7 @@ namespace Lorraro.Watcher
                         CommonUtil.output(e.ChangeType + " " + e.FullPath + " " + change+ " from base: "+directory.FullName);
                         PendingChange pendingChange  = new  PendingChange(e);
 
-                        bool skip = false;
-
-                        if (!skip)
-                            addToQueues(pendingChange);
+                        addToQueues(pendingChange);
                     
 
 
